@@ -8,19 +8,6 @@ using System.ComponentModel;
 namespace DPFP.Capture
 {
 	/// <summary>
-	/// Reports the priority of the capture where several versions of a capture can run simultaneously.
-	/// </summary>
-	public enum Priority
-	{
-		/// <summary>A normal-priority capture</summary>
-		Normal = ENUM_PRIORITY.PRIORITY_NORMAL,
-		/// <summary>A high-priority capture</summary>
-		High = ENUM_PRIORITY.PRIORITY_HIGH,
-		/// <summary>A low-priority capture</summary>
-		Low = ENUM_PRIORITY.PRIORITY_LOW
-	}
-
-	/// <summary>
 	/// Creates a capture and sets priority to a capture.
 	/// </summary>
 	/// <remarks>
@@ -678,7 +665,7 @@ namespace DPFP.Capture
 				// Each element is read at the previous address plus the size of the previous
 				// element, so for bytes element i sits at base+i. With size 3 and base p the reads
 				// are p, p+1 and p+2, and iptr is left pointing at p+2.
-				IntPtr new_iptr = new IntPtr( iptr.ToInt32() + Marshal.SizeOf( array[i - 1] ) );
+				IntPtr new_iptr = new IntPtr( iptr.ToInt64() + Marshal.SizeOf( array[i - 1] ) );
 				array[i] = ( T )Marshal.PtrToStructure( new_iptr, typeof( T ) );
 				iptr = new_iptr;
 			}

@@ -1,6 +1,31 @@
 namespace DPFP.Capture
 {	
 	/// <summary>
+	/// Describes a fingerprint reader found by ReadersCollection.
+	/// </summary>
+	public class ReaderDescription
+	{
+		private System.Guid _SerialNumber;
+
+		/// <summary>
+		/// Describes the reader whose serial number is the given Guid.
+		/// </summary>
+		public ReaderDescription( System.Guid ReaderSerialNumber )
+		{
+			_SerialNumber = ReaderSerialNumber;
+		}
+
+		/// <summary>
+		/// Gets the serial number of the reader, in the string form that Capture(String) and
+		/// the string indexer of ReadersCollection take.
+		/// </summary>
+		public string SerialNumber
+		{
+			get { return _SerialNumber.ToString(); }
+		}
+	}
+
+	/// <summary>
 	/// Transaction priority of the fingerprint reader.
 	/// </summary>
 	public enum Priority

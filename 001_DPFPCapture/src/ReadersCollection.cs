@@ -40,7 +40,7 @@ namespace DPFP.Capture
             {
                 // Each element starts Marshal.SizeOf(T) bytes after the previous one. For Guid (16
                 // bytes), element 3 sits 48 bytes past the base pointer.
-                IntPtr InIptr = (IntPtr)(iptr.ToInt32() + Marshal.SizeOf(array[i - 1]));
+                IntPtr InIptr = (IntPtr)(iptr.ToInt64() + Marshal.SizeOf(array[i - 1]));
                 array[i] = (T)Marshal.PtrToStructure(InIptr, typeof(T));
                 iptr = InIptr;
             }
@@ -86,7 +86,9 @@ namespace DPFP.Capture
 
                 if (count > 0)
                 {
-                    MarshalArray(ref ptrRef, count, ref array);
+                    // MarshalArray advances the pointer it is given; ptrRef stays for DPFPBufferFree.
+                    IntPtr cursor = ptrRef;
+                    MarshalArray(ref cursor, count, ref array);
                     foreach (Guid guid in array)
                     {
                         this.Add(guid, new ReaderDescription(guid));
