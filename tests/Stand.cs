@@ -29,6 +29,19 @@ namespace DPFP.Tests
 			return Path.Combine( dir, "stubs", "fingers", Name + ".pgm" );
 		}
 
+		/// <summary>The samples that the stand-in reader captures from the given images.</summary>
+		public static Sample[] Capture( params string[] Images )
+		{
+			Set( Reader, Images );
+			DPFP.Capture.Capture capture = new DPFP.Capture.Capture();
+			Recorder recorder = new Recorder();
+			capture.EventHandler = recorder;
+			capture.StartCapture();
+			recorder.WaitFor( 4 * Images.Length );
+			capture.StopCapture();
+			return recorder.Samples.ToArray();
+		}
+
 		/// <summary>The pixels of a PGM (P5) image of the stand-in's kind.</summary>
 		public static byte[] Pixels( string Path, out int Width, out int Height )
 		{
