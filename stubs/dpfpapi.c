@@ -412,8 +412,6 @@ int DPFPDestroyAcquisition(unsigned operation)
 	if (a) {
 		if (a->running)
 			stop(a);
-		while (a->busy)
-			pthread_cond_wait(&not_busy, &lock);
 		*link = a->next;
 		free(a);
 	}
