@@ -1,13 +1,15 @@
 /*
  * Stand-in for dpHMatch.dll, the reader maker's fingerprint matcher, which can't be had. It
  * combines NUM_PRE_REG pre-registration feature sets (see stubs.h) into a template, the mean of
- * their histograms, when every two of them are alike enough to come from one finger.
+ * their histograms, when every two of them are alike enough to come from one finger. Histograms are
+ * compared with each bin spread into its neighbours (orientation wrapping around, as 0 and 180
+ * degrees are one direction), so that a touch shifted a little stays alike.
  */
 #include <stdlib.h>
 #include "stubs.h"
 
 #define NUM_PRE_REG 4
-/* The most that two sets of one finger differ by: the sum of their histograms' differences. */
+/* The most that two sets of one finger differ by: the sum of their spread histograms' differences. */
 #define MAX_DIFFERENCE 200
 #define CONTEXT_TAG 0x4d434358u
 
@@ -56,12 +58,23 @@ int MC_getFeaturesLen(int type, int algorithm, int *recommended, int *minimum)
 	return RC_OK;
 }
 
+/* Bin i of a histogram of the given bins, spread into its neighbours: wrapping around, or not. */
+static int spread(const uint8_t *histogram, int bins, int i, int wrap)
+{
+	int before = i > 0 ? histogram[i - 1] : wrap ? histogram[bins - 1] : 0;
+	int after = i < bins - 1 ? histogram[i + 1] : wrap ? histogram[0] : 0;
+	return before + 2 * histogram[i] + after;
+}
+
 static int difference(const uint8_t *a, const uint8_t *b)
 {
 	int sum = 0;
-	for (int i = 2; i < FEATURES_LEN; i++)
-		sum += abs(a[i] - b[i]);
-	return sum;
+	for (int i = 0; i < ORIENTATION_BINS; i++)
+		sum += abs(spread(a + 2, ORIENTATION_BINS, i, 1) - spread(b + 2, ORIENTATION_BINS, i, 1));
+	for (int i = 0; i < SPACING_BINS; i++)
+		sum += abs(spread(a + 2 + ORIENTATION_BINS, SPACING_BINS, i, 0)
+			   - spread(b + 2 + ORIENTATION_BINS, SPACING_BINS, i, 0));
+	return (sum + 2) / 4;
 }
 
 int MC_generateRegFeatures(uint32_t *context, int reserved0, int numSets, int setSize,
