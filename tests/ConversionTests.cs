@@ -62,6 +62,18 @@ namespace DPFP.Tests
 					Assert.Equal( Color.FromArgb( 255, gray, gray, gray ), picture.GetPixel( x, y ) );
 				}
 
+			// Extension data after the image (uSize grows, uExtensionSize at byte 104 tells how
+			// much) leaves the picture as it was.
+			byte[] extended = sample.Bytes.Concat( new byte[16 * sample.Size] ).ToArray();
+			BitConverter.GetBytes( extended.Length ).CopyTo( extended, 0 );
+			BitConverter.GetBytes( 16 * sample.Size ).CopyTo( extended, 104 );
+			Sample withExtension = new Sample();
+			withExtension.DeSerialize( extended );
+			Bitmap extendedPicture = null;
+			conversion.ConvertToPicture( withExtension, ref extendedPicture );
+			Assert.Equal( picture.Size, extendedPicture.Size );
+			Assert.Equal( picture.GetPixel( 30, 40 ), extendedPicture.GetPixel( 30, 40 ) );
+
 			Bitmap supplied = new Bitmap( 64, 50 );
 			conversion.ConvertToPicture( sample, ref supplied );
 			Assert.Equal( new Size( 64, 50 ), supplied.Size );

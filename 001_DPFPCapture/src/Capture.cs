@@ -574,12 +574,21 @@ namespace DPFP.Capture
 
 			try
 			{
-				DPFPStartAcquisition( _Operation );
+				rc = DPFPStartAcquisition( _Operation );
 			}
 			catch ( Exception e )
 			{
 				DPFPDestroyAcquisition( _Operation );
 				DPFP.Error.ExceptionFactory.Throw( e, DPFP.Error.ErrorCodes.DPFPOBJ_E_GENERIC,
+					DPFP.DPFPCaptureResources.DPFPErrorMessage_FailedtoStartAcquisition );
+			}
+
+			// A refused start destroys the acquisition, so a later StartCapture creates a new one.
+			if ( rc != RC_OK )
+			{
+				DPFPDestroyAcquisition( _Operation );
+				_Operation = 0;
+				DPFP.Error.ExceptionFactory.Throw( DPFP.Error.ErrorCodes.DPFPOBJ_E_GENERIC,
 					DPFP.DPFPCaptureResources.DPFPErrorMessage_FailedtoStartAcquisition );
 			}
 		}

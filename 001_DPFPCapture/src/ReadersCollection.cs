@@ -77,10 +77,12 @@ namespace DPFP.Capture
             {
                 int result = DPFPEnumerateDevices(ref count, ref ptrRef);
 
-                // On enumeration failure the library is terminated before the error is raised.
+                // On enumeration failure the library is terminated before the error is raised, and
+                // the finalizer does not terminate it again.
                 if (result != RC_OK)
                 {
                     DPFPTerm();
+                    GC.SuppressFinalize(this);
                     DPFP.Error.ExceptionFactory.Throw((Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedDeviceEnumeration);
                 }
 

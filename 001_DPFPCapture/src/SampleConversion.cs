@@ -153,6 +153,7 @@ namespace DPFP.Capture
             int result = DPFPInit();
             if ((result != RC_OK) && (result != RC_ALREADY_INITIALIZED))
             {
+                GC.SuppressFinalize(this);
                 DPFP.Error.ExceptionFactory.Throw((Error.ErrorCodes)RC_NO_INIT, DPFPCaptureResources.DPFPErrorMessage_FailedInit);
             }
 
@@ -161,14 +162,19 @@ namespace DPFP.Capture
             result = FX_init();
             if (result != RC_OK)
             {
+                DPFPTerm();
+                GC.SuppressFinalize(this);
                 DPFP.Error.ExceptionFactory.Throw((Error.ErrorCodes)RC_NO_INIT, DPFPCaptureResources.DPFPErrorMessage_FailedInit);
             }
             // The context is created only after FX_init. If creation fails, FX_terminate undoes
-            // FX_init before the error is raised.
+            // FX_init before the error is raised. Each failure undoes DPFPInit too and keeps the
+            // finalizer from running.
             result = FX_createContext(ref _fxContext);
             if (result != RC_OK)
             {
                 FX_terminate();                
+                DPFPTerm();
+                GC.SuppressFinalize(this);
                 DPFP.Error.ExceptionFactory.Throw((Error.ErrorCodes)RC_INVALIDCONTEXT, DPFPCaptureResources.DPFPErrorMessage_FailedInit);
             }
 		}
@@ -332,8 +338,9 @@ namespace DPFP.Capture
     			// Copy the pixel data into bitmap
     			IntPtr Scan0 = past.Scan0;
     			// One block copy fits because a 32bpp row is width * 4 bytes, so rows need no
-    			// padding between them.
-    			Marshal.Copy(bytesOut, 0, Scan0, iNumBytes * 4);
+    			// padding between them. Bytes past width * height pixels, such as extension data,
+    			// are left out.
+    			Marshal.Copy(bytesOut, 0, Scan0, Math.Min(iNumBytes, bmpOut.Width * bmpOut.Height) * 4);
     			    
 				// Unlock the pixels
 				bmpOut.UnlockBits(past);
