@@ -70,6 +70,7 @@ namespace DPFP.Tests
 			FeatureSet[] sets = EnrollmentSets( "a1", "a2", "a3", "a4" );
 			Enrollment enrollment = new Enrollment();
 			byte[] template = null;
+			Template kept = null;
 			for ( int round = 0; round < 2; round++ )
 			{
 				Assert.Equal( 4u, enrollment.FeaturesNeeded );
@@ -91,6 +92,7 @@ namespace DPFP.Tests
 				if ( template != null )
 					Assert.Equal( template, enrollment.Template.Bytes );
 				template = enrollment.Template.Bytes;
+				kept = enrollment.Template;
 				enrollment.Clear();
 				Array.Reverse( sets );
 			}
@@ -100,6 +102,8 @@ namespace DPFP.Tests
 			enrollment.AddFeatures( sets[2] );
 			enrollment.AddFeatures( EnrollmentSets( "a2" )[0] );
 			Assert.NotEqual( template, enrollment.Template.Bytes );
+			// A template handed out before keeps its data.
+			Assert.Equal( template, kept.Bytes );
 		}
 
 		[Fact]

@@ -47,7 +47,8 @@ namespace DPFP.Processing
         private FeatureSet[]                                _Features;
         private IntPtr                                      _TargetTemplate;
         /// <summary>
-        /// A single instance, overwritten on each successful generation.
+        /// A new instance for each successful generation, so a template handed out before keeps
+        /// its data.
         /// </summary>
         private Template                                    _Template;
         private Status                                      _TemplateStatus;
@@ -183,6 +184,7 @@ namespace DPFP.Processing
             {
                 MC_closeContext(_mcContext);
                 MC_terminate();
+                FX_terminate();
                 DPFP.Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_ALLOCATE_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedContext);
             }
 
@@ -214,6 +216,7 @@ namespace DPFP.Processing
                 FX_closeContext(_fxContext);
                 MC_terminate();
                 FX_terminate();
+                _Features = null;
                 DPFP.Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_ALLOCATE_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedInit);
             }
 
@@ -228,18 +231,22 @@ namespace DPFP.Processing
         ~Enrollment()
         {
             // Releases the matcher and extractor contexts and both libraries, then frees the
-            // unmanaged buffers.
-            MC_closeContext(_mcContext);
-            FX_closeContext(_fxContext);
+            // unmanaged buffers. A constructor that failed has released the contexts and
+            // libraries itself and left _Features null.
+            if (_Features != null)
+            {
+                MC_closeContext(_mcContext);
+                FX_closeContext(_fxContext);
 
-            MC_terminate();
-            FX_terminate();
+                MC_terminate();
+                FX_terminate();
+            }
 
             Marshal.FreeHGlobal(_TargetTemplate);
             Marshal.FreeHGlobal(_SourceFeatureSetArray);
             // Frees the per-set copies. Slots never allocated are IntPtr.Zero, which FreeHGlobal
             // accepts.
-            for(int i=0;i<_Features.Length;++i)
+            for(int i=0;_Features != null && i<_Features.Length;++i)
             {
                 Marshal.FreeHGlobal(_SourceFeatureSets[i]);
             }       
@@ -281,7 +288,9 @@ namespace DPFP.Processing
                 }
                 else
                 {
-                    // A new unmanaged buffer is allocated for each set on every call.
+                    // A new unmanaged buffer is allocated for each set on every call, and the
+                    // previous one is freed.
+                    Marshal.FreeHGlobal(_SourceFeatureSets[i]);
                     _SourceFeatureSets[i] = Marshal.AllocHGlobal(_recommendedFeatureSetSize);
                     Marshal.Copy(_Features[i].Bytes, 0, _SourceFeatureSets[i], _recommendedFeatureSetSize);
                 }
@@ -324,8 +333,9 @@ namespace DPFP.Processing
                     byte[] dummyTemplateBytes = new byte[_recommendedTemplateSize];
                     Marshal.Copy(_TargetTemplate, dummyTemplateBytes, 0, _recommendedTemplateSize);
 
-                    // Copies the native template into the shared Template instance, then marks it
+                    // Copies the native template into a new Template instance, then marks it
                     // Ready.
+                    _Template = new Template();
                     _Template.DeSerialize(dummyTemplateBytes);
 
                     _TemplateStatus = Status.Ready;

@@ -52,15 +52,17 @@ namespace DPFP.Processing
 
             // FX_init must succeed before a context can be created. If context creation then
             // fails, FX_terminate is called so init and terminate stay paired before the exception
-            // leaves the constructor.
+            // leaves the constructor. A failed constructor keeps the finalizer from running.
             if (FX_init() != 0)
             {
+                GC.SuppressFinalize(this);
                 DPFP.Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_INITIALIZATION_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedInit);
             }
 
             if (FX_createContext(ref _fxContext) != 0)
             {
                 FX_terminate();
+                GC.SuppressFinalize(this);
                 DPFP.Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_ALLOCATE_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedContext);
             }
         }
@@ -214,6 +216,8 @@ namespace DPFP.Processing
             }
             catch (Exception e)
             {
+                Marshal.FreeHGlobal(dummyImagePtr);
+                Marshal.FreeHGlobal(dummyFeatsPtr);
                 DPFP.Error.ExceptionFactory.Throw(e, Error.ErrorCodes.DP_ALLOCATE_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedFeatureExtraction);
             }
 
