@@ -64,9 +64,9 @@ namespace DPFP.Tests
 
 			// Extension data after the image (uSize grows, uExtensionSize at byte 104 tells how
 			// much) leaves the picture as it was.
-			byte[] extended = sample.Bytes.Concat( new byte[16 * sample.Size] ).ToArray();
+			byte[] extended = sample.Bytes.Concat( new byte[2 * sample.Size] ).ToArray();
 			BitConverter.GetBytes( extended.Length ).CopyTo( extended, 0 );
-			BitConverter.GetBytes( 16 * sample.Size ).CopyTo( extended, 104 );
+			BitConverter.GetBytes( 2 * sample.Size ).CopyTo( extended, 104 );
 			Sample withExtension = new Sample();
 			withExtension.DeSerialize( extended );
 			Bitmap extendedPicture = null;
