@@ -1,7 +1,7 @@
 /*
- * Stand-in for dpHFtrEx.dll (also reached as DPHFtrEx.dll), the reader maker's feature extractor,
- * which can't be had. It computes a feature set from the ridges of the sample's image: the
- * histograms of the ridges' orientation and spacing over the blocks of the image that hold ridges.
+ * Stand-in for dpHFtrEx.dll, the reader maker's feature extractor, which can't be had. It computes
+ * a feature set from the ridges of the sample's image: the histograms of the ridges' orientation
+ * and spacing over the blocks of the image that hold ridges.
  */
 #include <math.h>
 #include <stdlib.h>

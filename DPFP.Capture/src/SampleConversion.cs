@@ -11,10 +11,10 @@ namespace DPFP.Capture
 	/// </summary>
 	public class SampleConversion
 	{
-        [DllImport("DPHFtrEx.dll", CharSet = CharSet.Auto)]
+        [DllImport("dpHFtrEx.dll", CharSet = CharSet.Auto)]
         internal static extern int FX_init();
 
-        [DllImport("DPHFtrEx.dll", CharSet = CharSet.Auto)]
+        [DllImport("dpHFtrEx.dll", CharSet = CharSet.Auto)]
         internal static extern int FX_terminate();
 
         [DllImport("dpHFtrEx.dll", CharSet = CharSet.Auto)]
