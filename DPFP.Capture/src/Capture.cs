@@ -279,16 +279,15 @@ namespace DPFP.Capture
 			#region switch( (UInt32)m.WParam )
 			switch ( ( uint )m.WParam )
 			{
-				#region   case WN_COMPLETED: // COMPLETED, A fingerprint sample is available”’
-				case WN_COMPLETED: // COMPLETED, A fingerprint sample is available”’
+				#region   case WN_COMPLETED: // COMPLETED, A fingerprint sample is available
+				case WN_COMPLETED: // COMPLETED, A fingerprint sample is available
 					// LParam points to a DATA_BLOB whose cbData bytes at pbData hold the
 					// serialized sample. They are copied into a managed array before DeSerialize.
 					DATA_BLOB data =
 						( DATA_BLOB )m.GetLParam( typeof( DATA_BLOB ) );
 					DPFP.Sample sample = new DPFP.Sample();
-					int size = data.cbData;
 					byte[] samplebytes = null;
-					Capture.MarshalArray<byte>( ref data.pbData, size, ref samplebytes );
+					Capture.MarshalArray<byte>( ref data.pbData, data.cbData, ref samplebytes );
 					sample.DeSerialize( samplebytes );
 
 					try
@@ -313,14 +312,14 @@ namespace DPFP.Capture
 					break;
 				#endregion
 
-				#region    case WN_ERROR // error has occurred”’
+				#region    case WN_ERROR // error has occurred
 				case WN_ERROR:
 					// error has occurred, possibly recoverable
 					break;
 				#endregion
 
-				#region    case WN_DISCONNECT: // reader is disconnected”’
-				case WN_DISCONNECT: // reader is disconnected”’
+				#region    case WN_DISCONNECT: // reader is disconnected
+				case WN_DISCONNECT: // reader is disconnected
 					// this is where the reader is disconnected
 					this._CaptureDeviceID =
 						( ( Guid )Marshal.PtrToStructure( lparam, typeof( Guid ) ) ).ToString();
@@ -340,10 +339,10 @@ namespace DPFP.Capture
 					break;
 				#endregion
 
-				#region    case WN_RECONNECT: // reader is connected”’
+				#region    case WN_RECONNECT: // reader is connected
 				// The ID stays set after the handlers, so later touch, gone and quality events
 				// report this reader.
-				case WN_RECONNECT: // reader is connected”’
+				case WN_RECONNECT: // reader is connected
 					this._CaptureDeviceID =
 						( ( Guid )Marshal.PtrToStructure( lparam, typeof( Guid ) ) ).ToString();
 					try
@@ -359,7 +358,7 @@ namespace DPFP.Capture
 					break;
 				#endregion
 
-				#region    case WN_SAMPLE_QUALITY: // sample quality “’
+				#region    case WN_SAMPLE_QUALITY: // sample quality
 				case WN_SAMPLE_QUALITY:
 
 					try
@@ -377,7 +376,7 @@ namespace DPFP.Capture
 					break;
 				#endregion
 
-				#region    case WN_FINGER_TOUCHED: // someone has touched the reader”’
+				#region    case WN_FINGER_TOUCHED: // someone has touched the reader
 				case WN_FINGER_TOUCHED:
 
 					// someone has touched the reader
@@ -394,7 +393,7 @@ namespace DPFP.Capture
 					break;
 				#endregion
 
-				#region    case WN_FINGER_GONE: // the finger has left the reader”’
+				#region    case WN_FINGER_GONE: // the finger has left the reader
 				case WN_FINGER_GONE:
 
 					// the finger has left the reader
@@ -411,7 +410,7 @@ namespace DPFP.Capture
 					break;
 				#endregion
 
-				#region    case WN_IMAGE_READY: // an image is ready”’
+				#region    case WN_IMAGE_READY: // an image is ready
 				// Raises no event. It only records the reader Guid from LParam, which becomes the
 				// ID reported with the next completed sample.
 				case WN_IMAGE_READY:
@@ -523,7 +522,7 @@ namespace DPFP.Capture
 			{
 				try
 				{
-					deviceID = new Guid( _DeviceID.ToString() ); // try to parse an guid string
+					deviceID = new Guid( _DeviceID ); // try to parse an guid string
 				}
 				catch ( Exception e )
 				{
@@ -534,12 +533,12 @@ namespace DPFP.Capture
 
 			// Native priority codes are High 1, Normal 2 and Low 3. Normal is the fallback for any
 			// other enum value.
-			uint priority = 2;
+			DP_ACQUISITION_PRIORITY priority = DP_ACQUISITION_PRIORITY.DP_PRIORITY_NORMAL;
 			switch ( this.Priority )
 			{
-				case Priority.High: priority = 1; break;
-				case Priority.Normal: priority = 2; break;
-				case Priority.Low: priority = 3; break;
+				case Priority.High: priority = DP_ACQUISITION_PRIORITY.DP_PRIORITY_HIGH; break;
+				case Priority.Normal: priority = DP_ACQUISITION_PRIORITY.DP_PRIORITY_NORMAL; break;
+				case Priority.Low: priority = DP_ACQUISITION_PRIORITY.DP_PRIORITY_LOW; break;
 				default: break;
 			}
 
@@ -548,7 +547,8 @@ namespace DPFP.Capture
 			{
 				// Notifications go to the message window as WM_USER_CAPTURE_MESSAGE, with the
 				// notification code in WParam, which MessageReceived switches on.
-				rc = DPFPCreateAcquisition( priority, ref deviceID, 4,
+				rc = DPFPCreateAcquisition( ( uint )priority, ref deviceID,
+					( uint )DP_SAMPLE_TYPE.DP_SAMPLE_TYPE_IMAGE,
 				_MessageEvents.WindowHandle, WM_USER_CAPTURE_MESSAGE, ref _Operation );
 			}
 			catch ( Exception e )
