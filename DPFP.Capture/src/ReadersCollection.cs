@@ -83,7 +83,7 @@ namespace DPFP.Capture
                 {
                     DPFPTerm();
                     GC.SuppressFinalize(this);
-                    DPFP.Error.ExceptionFactory.Throw((Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedDeviceEnumeration);
+                    DPFP.Error.ExceptionFactory.Throw(DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedDeviceEnumeration);
                 }
 
                 if (count > 0)
@@ -104,7 +104,7 @@ namespace DPFP.Capture
             }
             catch (System.Exception ex)
             {
-                DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedDeviceEnumeration);
+                DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedDeviceEnumeration);
             }
         }
 
@@ -116,11 +116,11 @@ namespace DPFP.Capture
                 {
                     // A missing key throws from the base indexer and is reported as DEVICE_ABORT
                     // with the unknown-device message.
-                    return (ReaderDescription)base[ReaderSerialNumber];
+                    return base[ReaderSerialNumber];
                 }
                 catch (System.Exception ex)
                 {
-                    DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.DEVICE_ABORT, DPFPCaptureResources.DPFPErrorMessage_UnknownDevice);
+                    DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.DEVICE_ABORT, DPFPCaptureResources.DPFPErrorMessage_UnknownDevice);
                 }
                 return null;
             }
@@ -133,11 +133,11 @@ namespace DPFP.Capture
                 try
                 {
                     // Index is the position in Guid-sorted order, from 0 to Count - 1.
-                    return (ReaderDescription)this.Values[(int)Index];
+                    return this.Values[Index];
                 }
                 catch (System.Exception ex)
                 {
-                    DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.INVALID_PARAMETER, DPFPCaptureResources.DPFPErrorMessage_InvalidReaderIndex);
+                    DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.INVALID_PARAMETER, DPFPCaptureResources.DPFPErrorMessage_InvalidReaderIndex);
                 }
                 return null;
             }
@@ -156,9 +156,9 @@ namespace DPFP.Capture
                 }
                 catch (System.Exception ex) 
                 {
-                    DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.INVALID_PARAMETER, DPFPCaptureResources.DPFPErrorMessage_InvalidReaderIndex);
+                    DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.INVALID_PARAMETER, DPFPCaptureResources.DPFPErrorMessage_InvalidReaderIndex);
                 }
-                return (ReaderDescription)this[SerialNumber];
+                return this[SerialNumber];
             }
         }
     }

@@ -223,7 +223,7 @@ namespace DPFP.Capture
             }
             catch(System.Exception ex)
             {
-                DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
+                DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
             }
 			
             try
@@ -234,7 +234,7 @@ namespace DPFP.Capture
 			catch(System.Exception ex)
             {
                 Marshal.FreeHGlobal(Raw.pbData);
-                DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
+                DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
             }
 			
             // Success needs RC_OK and also a non-empty buffer with a non-null pointer. Anything
@@ -250,14 +250,14 @@ namespace DPFP.Capture
 				catch(System.Exception ex)
                 {
                     Marshal.FreeHGlobal(Raw.pbData);
-                    DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
+                    DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
                 }
 			}
 
 			else
             {
                 Marshal.FreeHGlobal(Raw.pbData);
-                DPFP.Error.ExceptionFactory.Throw((Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
+                DPFP.Error.ExceptionFactory.Throw(DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoExportToAnsi);
 			}
 
 			// Each error branch frees Raw.pbData itself before calling Throw.
@@ -299,8 +299,8 @@ namespace DPFP.Capture
                 FD_IMAGE Image = (FD_IMAGE)Marshal.PtrToStructure(iptr, typeof(FD_IMAGE));
                 Int32 offset = (Int32)Image.uOffsetToImage;
                 iNumBytes = ((Int32)Image.uSize - offset);
-                image_size.width = (Int32)Image.Header.ImageFormat.iWidth;
-                image_size.height = (Int32)Image.Header.ImageFormat.iHeight;
+                image_size.width = Image.Header.ImageFormat.iWidth;
+                image_size.height = Image.Header.ImageFormat.iHeight;
                 iptrOutput = Marshal.AllocHGlobal(iNumBytes);
                 Marshal.Copy(Sample.Bytes, offset, iptrOutput, iNumBytes);
             }
@@ -311,14 +311,14 @@ namespace DPFP.Capture
                 {
                     Marshal.FreeHGlobal(iptrOutput);
                 }
-                DPFP.Error.ExceptionFactory.Throw(ex, (Error.ErrorCodes)DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoGetImage);
+                DPFP.Error.ExceptionFactory.Throw(ex, DPFP.Error.ErrorCodes.INTERNAL_ERROR, DPFPCaptureResources.DPFPErrorMessage_FailedtoGetImage);
             }
 
             // result is never assigned after its initial 0, so this block always runs once the
             // header parse has succeeded.
             if (result == RC_OK)
 			{
-				Bitmap bmpOut = new Bitmap((Int32)image_size.width,(Int32)image_size.height,PixelFormat.Format32bppArgb); 
+				Bitmap bmpOut = new Bitmap(image_size.width,image_size.height,PixelFormat.Format32bppArgb); 
             byte[] bytesIn = new byte[iNumBytes];
 		    Marshal.Copy(iptrOutput, bytesIn, 0, iNumBytes);
             byte[] bytesOut = new byte[iNumBytes * 4];
@@ -333,17 +333,16 @@ namespace DPFP.Capture
 				
 				Rectangle r = new Rectangle(0, 0, bmpOut.Width,bmpOut.Height);
 				// Create a BitmapData and Lock all pixels to be written 
-                System.Drawing.Imaging.BitmapData past = bmpOut.LockBits(r, ImageLockMode.ReadWrite,bmpOut.PixelFormat);
+                System.Drawing.Imaging.BitmapData bitmapData = bmpOut.LockBits(r, ImageLockMode.ReadWrite,bmpOut.PixelFormat);
 
     			// Copy the pixel data into bitmap
-    			IntPtr Scan0 = past.Scan0;
     			// One block copy fits because a 32bpp row is width * 4 bytes, so rows need no
     			// padding between them. Bytes past width * height pixels, such as extension data,
     			// are left out.
-    			Marshal.Copy(bytesOut, 0, Scan0, Math.Min(iNumBytes, bmpOut.Width * bmpOut.Height) * 4);
+    			Marshal.Copy(bytesOut, 0, bitmapData.Scan0, Math.Min(iNumBytes, bmpOut.Width * bmpOut.Height) * 4);
     			    
 				// Unlock the pixels
-				bmpOut.UnlockBits(past);
+				bmpOut.UnlockBits(bitmapData);
 				Size bmpSize;
 				// A supplied bitmap sets the output size, and the converted image is scaled to it.
 				// The old bitmap is disposed and the ref parameter then points at a new one.
