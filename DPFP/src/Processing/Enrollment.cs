@@ -79,10 +79,10 @@ namespace DPFP.Processing
         static extern internal int MC_terminate();
 
         [DllImport("dpHMatch.dll", EntryPoint = "MC_createContext", CallingConvention = CallingConvention.StdCall)]
-        static extern private int MC_createContext(ref IntPtr fxContext);
+        static extern private int MC_createContext(ref IntPtr mcContext);
 
         [DllImport("dpHMatch.dll", EntryPoint = "MC_closeContext", CallingConvention = CallingConvention.StdCall)]
-        static extern private int MC_closeContext(IntPtr fxContext);
+        static extern private int MC_closeContext(IntPtr mcContext);
 
         [DllImport("dpHMatch.dll", EntryPoint = "MC_getFeaturesLen", CallingConvention = CallingConvention.StdCall)]
         static extern private int MC_getFeaturesLen(FT_FTR_TYPE featureSetPurpose, int algorithm, ref int recommendedTemplateSize, ref int minimumTemplateSize);
@@ -297,29 +297,29 @@ namespace DPFP.Processing
             }
 
             int j;
-            IntPtr dummyFeatureSetPt;
+            IntPtr featureSetSlot;
             for (j = 0; j < _Features.Length; ++j)
             {
                 // Slot address is base + IntPtr.Size * j. For example, j = 2 in a 64-bit process
                 // is offset 16.
-                dummyFeatureSetPt = new System.IntPtr(((System.IntPtr)_SourceFeatureSetArray).ToInt64() + IntPtr.Size * j);
+                featureSetSlot = new System.IntPtr(_SourceFeatureSetArray.ToInt64() + IntPtr.Size * j);
 
-                Marshal.WriteIntPtr(dummyFeatureSetPt, _SourceFeatureSets[j]);
+                Marshal.WriteIntPtr(featureSetSlot, _SourceFeatureSets[j]);
             }
 
-            bool dummyTemplatedFinished = false;
+            bool templateCreated = false;
 
             int stat = 0;
             try
             {
                 // Passes numPreRegFeatures as the count, which equals _Features.Length.
-                stat = MC_generateRegFeatures(_mcContext, 0, _mcSettings.numPreRegFeatures, _recommendedFeatureSetSize, _SourceFeatureSetArray, _recommendedTemplateSize, _TargetTemplate, 0, ref dummyTemplatedFinished);
+                stat = MC_generateRegFeatures(_mcContext, 0, _mcSettings.numPreRegFeatures, _recommendedFeatureSetSize, _SourceFeatureSetArray, _recommendedTemplateSize, _TargetTemplate, 0, ref templateCreated);
             }
             catch (System.Exception e)
             {
                 DPFP.Error.ExceptionFactory.Throw(e, Error.ErrorCodes.DP_ALLOCATE_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedEnrollment);
             }
-            if ((stat != 0) || !dummyTemplatedFinished)
+            if ((stat != 0) || !templateCreated)
             {
                 // Status is set to Failed before throwing, so TemplateStatus reports the failure
                 // afterwards.
@@ -328,15 +328,15 @@ namespace DPFP.Processing
             }
             else
             {
-                if (dummyTemplatedFinished)
+                if (templateCreated)
                 {
-                    byte[] dummyTemplateBytes = new byte[_recommendedTemplateSize];
-                    Marshal.Copy(_TargetTemplate, dummyTemplateBytes, 0, _recommendedTemplateSize);
+                    byte[] generatedTemplateBytes = new byte[_recommendedTemplateSize];
+                    Marshal.Copy(_TargetTemplate, generatedTemplateBytes, 0, _recommendedTemplateSize);
 
                     // Copies the native template into a new Template instance, then marks it
                     // Ready.
                     _Template = new Template();
-                    _Template.DeSerialize(dummyTemplateBytes);
+                    _Template.DeSerialize(generatedTemplateBytes);
 
                     _TemplateStatus = Status.Ready;
                 }
@@ -363,9 +363,9 @@ namespace DPFP.Processing
         /// Adds feature set to the template creation process.
         /// </summary>
         /// <param name="FeatureSet">Feature set that need to be added to enrollment.</param>
-        /// <exception cref="Error.ExceptionEnrollment">Enrollment is not initialized.</exception>
-        /// <exception cref="Error.ExceptionEnrollment">Supplied feature set reference is null or corrupted.</exception>
-        /// <exception cref="Error.ExceptionEnrollment">Internal template generation process failure.</exception>
+        /// <exception cref="Error.DPFPObjectException">Enrollment is not initialized.</exception>
+        /// <exception cref="Error.DPFPObjectException">Supplied feature set reference is null or corrupted.</exception>
+        /// <exception cref="Error.DPFPObjectException">Internal template generation process failure.</exception>
         public void AddFeatures(FeatureSet FeatureSet)
         {
             // Same check as CheckInit.
@@ -427,7 +427,7 @@ namespace DPFP.Processing
         /// You should call this method only on template ready.
         /// Accessing Template object while generation results in enrollment exception.
         /// </summary>
-        /// <exception cref="Error.ExceptionEnrollment">Enrollment is not initialized or Template is not ready.</exception>
+        /// <exception cref="Error.DPFPObjectException">Enrollment is not initialized or Template is not ready.</exception>
         public Template Template
         {
             get

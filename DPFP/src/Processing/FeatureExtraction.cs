@@ -121,10 +121,10 @@ namespace DPFP.Processing
         /// <param name="Purpose">Purpose of feature set. Use Enrollment as purpose if you are to add feature set to the enrollment process, and Verification if you are to verify the sample against the template.</param>
         /// <param name="CaptureFeedback">Readiness for enrollment or verification.</param>
         /// <param name="FeatureSet">Feature set obtained from the sample.</param>
-        /// <exception cref="Error.ExceptionEnrollment">Supplied sample object has wrong size or is null reference.</exception>
-        /// <exception cref="Error.ExceptionEnrollment">Supplied feature set purpose is invalid.</exception>
-        /// <exception cref="Error.ExceptionEnrollment">Supplied feature set purpose memory or internal component lifetime errors.</exception>
-        /// <exception cref="Error.ExceptionEnrollment">Unable to extract feature set from supplied sample.</exception>
+        /// <exception cref="Error.DPFPObjectException">Supplied sample object has wrong size or is null reference.</exception>
+        /// <exception cref="Error.DPFPObjectException">Supplied feature set purpose is invalid.</exception>
+        /// <exception cref="Error.DPFPObjectException">Supplied feature set purpose memory or internal component lifetime errors.</exception>
+        /// <exception cref="Error.DPFPObjectException">Unable to extract feature set from supplied sample.</exception>
         public void CreateFeatureSet(Sample Sample, DataPurpose Purpose, ref DPFP.Capture.CaptureFeedback CaptureFeedback, ref FeatureSet FeatureSet)
         {
             // Rejects a null sample, null bytes or a zero size before any unmanaged memory is
@@ -136,23 +136,23 @@ namespace DPFP.Processing
 
             // Verification is the default. Unknown throws, and any value outside the enum keeps
             // the verification type.
-            FT_FTR_TYPE dummyFeatureSetPurpose = FT_FTR_TYPE.FT_VER_FTR;
+            FT_FTR_TYPE featureSetPurpose = FT_FTR_TYPE.FT_VER_FTR;
 
             switch (Purpose)
             {
-                case DataPurpose.Verification: dummyFeatureSetPurpose = FT_FTR_TYPE.FT_VER_FTR; break;
+                case DataPurpose.Verification: featureSetPurpose = FT_FTR_TYPE.FT_VER_FTR; break;
                 // Enrollment samples are extracted as pre-registration features, which Enrollment
                 // later combines into a template.
-                case DataPurpose.Enrollment: dummyFeatureSetPurpose = FT_FTR_TYPE.FT_PRE_REG_FTR; break;
+                case DataPurpose.Enrollment: featureSetPurpose = FT_FTR_TYPE.FT_PRE_REG_FTR; break;
                 case DataPurpose.Unknown: DPFP.Error.ExceptionFactory.Throw(DPFP.Error.ErrorCodes.DP_BAD_FTR_TYPE, DPFPProcessingResources.DPFPErrorMessage_BadFeatureSetPurpose); break;
             }
 
-            int dummyFeatureSetSize = 0;
-            int dummyFeatureSetSize1 = 0;
+            int recommendedFeatureSetSize = 0;
+            int minimumFeatureSetSize = 0;
 
             // Only the recommended size is used for the buffer. The minimum size is read but not
             // used.
-            int stat = FX_getFeaturesLen(dummyFeatureSetPurpose, ref dummyFeatureSetSize, ref dummyFeatureSetSize1);
+            int stat = FX_getFeaturesLen(featureSetPurpose, ref recommendedFeatureSetSize, ref minimumFeatureSetSize);
 
             if (stat != 0)
             {
@@ -161,54 +161,54 @@ namespace DPFP.Processing
 
             // The native call takes a raw pointer, so the image is copied into unmanaged memory.
             // Sample.Bytes must hold at least Sample.Size bytes or Marshal.Copy throws.
-            IntPtr dummyImagePtr = Marshal.AllocHGlobal(Sample.Size);
+            IntPtr imagePtr = Marshal.AllocHGlobal(Sample.Size);
 
-            Marshal.Copy(Sample.Bytes, 0, dummyImagePtr, Sample.Size);
+            Marshal.Copy(Sample.Bytes, 0, imagePtr, Sample.Size);
 
-            IntPtr dummyFeatsPtr = Marshal.AllocHGlobal(dummyFeatureSetSize);
+            IntPtr featureSetPtr = Marshal.AllocHGlobal(recommendedFeatureSetSize);
 
             // The buffer is zero-filled so any bytes the native call does not write stay zero.
-            byte[] featureSetBuffer = new byte[dummyFeatureSetSize];
-            Array.Clear(featureSetBuffer, 0, dummyFeatureSetSize);
+            byte[] featureSetBuffer = new byte[recommendedFeatureSetSize];
+            Array.Clear(featureSetBuffer, 0, recommendedFeatureSetSize);
 
-            Marshal.Copy(featureSetBuffer, 0, dummyFeatsPtr, dummyFeatureSetSize);
+            Marshal.Copy(featureSetBuffer, 0, featureSetPtr, recommendedFeatureSetSize);
 
             // Both qualities start as good, so if the native call leaves them untouched the
             // feedback is Good.
-            FT_IMG_QUALITY dummyImageQuality = FT_IMG_QUALITY.FT_GOOD_IMG;
-            FT_FTR_QUALITY dummyFeatureQuality = FT_FTR_QUALITY.FT_GOOD_FTR;
+            FT_IMG_QUALITY imageQuality = FT_IMG_QUALITY.FT_GOOD_IMG;
+            FT_FTR_QUALITY featureQuality = FT_FTR_QUALITY.FT_GOOD_FTR;
 
-            int dummyFeatureSetCreated = 0;
+            int featureSetCreated = 0;
             try
             {
-                stat = FX_extractFeatures(_fxContext, Sample.Size, dummyImagePtr, dummyFeatureSetPurpose, dummyFeatureSetSize, dummyFeatsPtr, ref dummyImageQuality, ref dummyFeatureQuality, ref dummyFeatureSetCreated);
+                stat = FX_extractFeatures(_fxContext, Sample.Size, imagePtr, featureSetPurpose, recommendedFeatureSetSize, featureSetPtr, ref imageQuality, ref featureQuality, ref featureSetCreated);
                 // Feedback is assigned before the status is checked, so the caller's
                 // CaptureFeedback is updated even when extraction then fails and throws.
-                CaptureFeedback = GetCaptureFeedback(dummyImageQuality, dummyFeatureQuality);
+                CaptureFeedback = GetCaptureFeedback(imageQuality, featureQuality);
             }
             catch (Exception e)
             {
                 // Both unmanaged buffers are freed before rethrowing, because execution does not
                 // reach the frees at the end.
-                Marshal.FreeHGlobal(dummyImagePtr);
-                Marshal.FreeHGlobal(dummyFeatsPtr);
+                Marshal.FreeHGlobal(imagePtr);
+                Marshal.FreeHGlobal(featureSetPtr);
                 DPFP.Error.ExceptionFactory.Throw(e, Error.ErrorCodes.DP_ALLOCATE_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedFeatureExtraction);
             }
 
             // A nonzero status and a zero created flag are each treated as failure.
-            if (stat != 0 || dummyFeatureSetCreated == 0)
+            if (stat != 0 || featureSetCreated == 0)
             {
-                Marshal.FreeHGlobal(dummyImagePtr);
-                Marshal.FreeHGlobal(dummyFeatsPtr);
+                Marshal.FreeHGlobal(imagePtr);
+                Marshal.FreeHGlobal(featureSetPtr);
                 DPFP.Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_NO_FEATURE, DPFPProcessingResources.DPFPErrorMessage_FailedFeatureExtraction);
             }
             try
             {
                 // The full recommended size is copied, whatever number of bytes the native call
                 // actually filled.
-                byte[] FeatureSetDataArr = new byte[dummyFeatureSetSize];
-                Array.Clear(FeatureSetDataArr, 0, dummyFeatureSetSize);
-                Marshal.Copy(dummyFeatsPtr, FeatureSetDataArr, 0, dummyFeatureSetSize);
+                byte[] FeatureSetDataArr = new byte[recommendedFeatureSetSize];
+                Array.Clear(FeatureSetDataArr, 0, recommendedFeatureSetSize);
+                Marshal.Copy(featureSetPtr, FeatureSetDataArr, 0, recommendedFeatureSetSize);
 
                 // FeatureSet is passed by ref but DeSerialize is called on it, so the caller must
                 // pass an existing instance, not null.
@@ -216,13 +216,13 @@ namespace DPFP.Processing
             }
             catch (Exception e)
             {
-                Marshal.FreeHGlobal(dummyImagePtr);
-                Marshal.FreeHGlobal(dummyFeatsPtr);
+                Marshal.FreeHGlobal(imagePtr);
+                Marshal.FreeHGlobal(featureSetPtr);
                 DPFP.Error.ExceptionFactory.Throw(e, Error.ErrorCodes.DP_ALLOCATE_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedFeatureExtraction);
             }
 
-            Marshal.FreeHGlobal(dummyImagePtr);
-            Marshal.FreeHGlobal(dummyFeatsPtr);
+            Marshal.FreeHGlobal(imagePtr);
+            Marshal.FreeHGlobal(featureSetPtr);
         }
 
         #endregion
